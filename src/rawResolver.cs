@@ -1,0 +1,62 @@
+using System;
+using System.Xml;
+using System.IO;
+using System.Reflection;
+
+namespace XmlResolvers
+{
+	public class AssemblyResolver: XmlUrlResolver
+	{
+		private String assemblyfilename;
+
+		public AssemblyResolver(string assemblyname): base()
+		{
+			this.assemblyfilename = assemblyname;
+		}
+
+		public override Uri ResolveUri(Uri baseUri, string relativeUri)
+		{
+			if((baseUri != null) && (!(baseUri.Scheme.Equals("assembly")))
+				|| (!(relativeUri.Contains("assembly://"))))
+				throw new XmlException("The assembly schema must be used with the resource name. e.g. assembly://myschema.xsd");
+
+			return base.ResolveUri(baseUri, relativeUri);
+		}
+
+
+		/// <summary>
+		/// Same lookup rule as ResourceRequest, but the assembly name comes from the constructor,
+		/// not the URI host.
+		/// </summary>
+		public override object GetEntity(Uri absoluteUri, string role, Type ofObjectToReturn)
+		{
+			Stream resourceStream = null;
+			AssemblyName appName = Assembly.GetEntryAssembly().GetName();
+					
+			if (appName.Name == this.assemblyfilename)
+			{
+				String name = assemblyfilename + "." + absoluteUri.Query.Substring(absoluteUri.Query.IndexOf('?') + 1);
+				resourceStream = Assembly.GetEntryAssembly().GetManifestResourceStream(name);
+			}
+			else
+			{
+				// Lowercasing persists in the field, so later calls compare the lowered name
+				// against the entry assembly.
+				assemblyfilename = assemblyfilename.ToLower();
+				String name = assemblyfilename + "." + absoluteUri.Query.Substring(absoluteUri.Query.IndexOf('?') + 1);
+				Assembly a = Assembly.Load(AssemblyName.GetAssemblyName(assemblyfilename + ".exe"));
+				resourceStream = a.GetManifestResourceStream(name);
+			}
+
+			return resourceStream;
+		}
+	}
+
+	
+
+
+	internal interface IResourceRequest
+	{
+		Uri RequestUri { get; }
+	}
+}
