@@ -40,9 +40,6 @@ namespace XmlResolvers
 			}
 			else
 			{
-				// Lowercasing persists in the field, so later calls compare the lowered name
-				// against the entry assembly.
-				assemblyfilename = assemblyfilename.ToLower();
 				String name = assemblyfilename + "." + absoluteUri.Query.Substring(absoluteUri.Query.IndexOf('?') + 1);
 				Assembly a = Assembly.Load(AssemblyName.GetAssemblyName(assemblyfilename + ".exe"));
 				resourceStream = a.GetManifestResourceStream(name);
