@@ -121,6 +121,8 @@ namespace XmlResolvers {
             while (validReader.Read()){
                 //do nothing but read it
             }
+            validReader.Close();
+            schemaXsdReader.Close();
         } 
 
         private static void LoadXmlFromAssemblyResourceandSchemaFromDatabase() 
@@ -202,6 +204,7 @@ namespace XmlResolvers {
             while (reader.Read()){
                 //do nothing
             }
+            reader.Close();
 
             // Document from our newly created cache
             XmlTextReader cachereader = new XmlTextReader("http://www.w3.org/2001/XMLSchema.xsd");
@@ -213,6 +216,7 @@ namespace XmlResolvers {
             while (cachereader.Read()){
                 //do nothing
             }
+            cachereader.Close();
         }
 
         private static void LoadXmlWithDynamicResolver()

@@ -15,7 +15,8 @@ namespace XmlResolvers
 
         public ResourceRequestCreator()
         {
-            WebRequest.RegisterPrefix("res://", this);
+            // "res:" rather than "res://", which the framework stores as "res:///" and so never matches.
+            WebRequest.RegisterPrefix("res:", this);
         }
     }
 
@@ -35,14 +36,19 @@ namespace XmlResolvers
             get { return _uri; }
         }
 
+        public override WebResponse GetResponse()
+        {
+            return new ResourceResponse(GetRequestStream());
+        }
+
         /// <summary>
-        /// Resolves the resource from the URI host, which names the assembly, and the query, which
-        /// names the resource; returns null when no such resource exists.
+        /// Resolves the resource from the URI host as written (Uri lowercases Host), which names the
+        /// assembly, and the query, which names the resource; returns null when no such resource exists.
         /// </summary>
         public override System.IO.Stream GetRequestStream()
         {
             Stream resourceStream = null;
-            assemblyfilename = _uri.Host;
+            assemblyfilename = _uri.OriginalString.Substring(_uri.OriginalString.IndexOf("//") + 2, _uri.Host.Length);
 
             AssemblyName appName = Assembly.GetEntryAssembly().GetName();
             if (appName.Name == assemblyfilename)
@@ -65,6 +71,22 @@ namespace XmlResolvers
 
 
 
+    }
+
+
+    internal class ResourceResponse : WebResponse
+    {
+        private Stream _stream;
+
+        public ResourceResponse(Stream stream)
+        {
+            _stream = stream;
+        }
+
+        public override Stream GetResponseStream()
+        {
+            return _stream;
+        }
     }
 
 }

@@ -32,15 +32,17 @@ namespace XmlResolvers
 		{
 			Stream resourceStream = null;
 			AssemblyName appName = Assembly.GetEntryAssembly().GetName();
+			// Without a query, as in assembly://myschema.xsd, the resource name is the host as written.
+			String resourcename = absoluteUri.Query.Length > 0 ? absoluteUri.Query.Substring(1) : absoluteUri.OriginalString.Substring(absoluteUri.OriginalString.IndexOf("//") + 2);
 					
 			if (appName.Name == this.assemblyfilename)
 			{
-				String name = assemblyfilename + "." + absoluteUri.Query.Substring(absoluteUri.Query.IndexOf('?') + 1);
+				String name = assemblyfilename + "." + resourcename;
 				resourceStream = Assembly.GetEntryAssembly().GetManifestResourceStream(name);
 			}
 			else
 			{
-				String name = assemblyfilename + "." + absoluteUri.Query.Substring(absoluteUri.Query.IndexOf('?') + 1);
+				String name = assemblyfilename + "." + resourcename;
 				Assembly a = Assembly.Load(AssemblyName.GetAssemblyName(assemblyfilename + ".exe"));
 				resourceStream = a.GetManifestResourceStream(name);
 			}

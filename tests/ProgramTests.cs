@@ -46,6 +46,12 @@ public class ProgramTests {
         string output = Job("LoadXmlFromOtherAssemblyResource");
         Assert.Contains("Book price 21.50", output);
         Assert.Contains("Book price 34.00", output);
+
+        // The same address through the res web request that ResourceRequestCreator registers.
+        Activator.CreateInstance(program.GetType("XmlResolvers.ResourceRequestCreator"), true);
+        XmlTextReader reader = new XmlTextReader("res://XmlCachingResolver?books.xml") { XmlResolver = new XmlUrlResolver() };
+        reader.ReadToFollowing("price");
+        Assert.Equal("21.50", reader.ReadElementString());
     }
 
     [Fact]
@@ -109,6 +115,11 @@ public class ProgramTests {
     [Fact]
     public void Job8_AssemblyResolverReadsResourceAndRefusesOtherAddresses() {
         XmlTextReader reader = new XmlTextReader("assembly://XmlResolvers?books.xml") { XmlResolver = new AssemblyResolver("XmlResolvers") };
+        reader.ReadToFollowing("price");
+        Assert.Equal("8.99", reader.ReadElementString());
+
+        // Without a query, the resource is named where the assembly name stands otherwise.
+        reader = new XmlTextReader("assembly://books.xml") { XmlResolver = new AssemblyResolver("XmlResolvers") };
         reader.ReadToFollowing("price");
         Assert.Equal("8.99", reader.ReadElementString());
 
