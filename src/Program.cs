@@ -50,11 +50,11 @@ namespace XmlResolvers {
                 // the permission set handed to XmlSecureResolver grants only that same file
                 // permission.
                 fperm.Deny();
-                PermissionSet pinset = new PermissionSet(PermissionState.None);
-                pinset.AddPermission(fperm);
+                PermissionSet permissionSet = new PermissionSet(PermissionState.None);
+                permissionSet.AddPermission(fperm);
 
                 XmlTextReader reader = new XmlTextReader ("c:\\temp\\tmp.xml");
-                reader.XmlResolver = new XmlSecureResolver(new XmlUrlResolver (), pinset);
+                reader.XmlResolver = new XmlSecureResolver(new XmlUrlResolver (), permissionSet);
                
                 // Reading fully forces every external reference to be resolved, so a refused
                 // permission shows up here as an exception.

@@ -108,7 +108,7 @@ namespace XmlResolvers {
   
                         //db://xmldoc/document?1
                         // Third: primary key of row to get
-                        string databaserowid = ((absoluteUri.Query.Substring(absoluteUri.Query.IndexOf('?')+1)));
+                        string databaserowid = absoluteUri.Query.Substring(absoluteUri.Query.IndexOf('?')+1);
 
                         // ConnectionString must be set through ConnectionInfo before a db address
                         // is read; otherwise opening the connection fails inside the try and null
@@ -307,15 +307,15 @@ namespace XmlResolvers {
         }
 
         public override System.Uri ResolveUri(Uri baseUri, string relativeUri) {
-            Uri shuriBase = baseUri;
+            Uri schemeUri = baseUri;
 
             // With no base the relative string must be absolute itself, so that its scheme can
             // choose the resolver.
-            if (shuriBase == null) {
-                shuriBase = new Uri(relativeUri, true);
+            if (schemeUri == null) {
+                schemeUri = new Uri(relativeUri, true);
             }
 
-            System.Xml.XmlResolver currentresolver = (System.Xml.XmlResolver) resolverCollection[shuriBase.Scheme];
+            System.Xml.XmlResolver currentresolver = (System.Xml.XmlResolver) resolverCollection[schemeUri.Scheme];
 
             return currentresolver.ResolveUri(baseUri, relativeUri);
         }
